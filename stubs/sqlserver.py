@@ -104,7 +104,7 @@ class Connection(socketserver.BaseRequestHandler):
                 return kind, bytes(payload)
 
     def send(self, reply):
-        for start in range(0, max(len(reply), 1), 4088):
+        for start in range(0, len(reply), 4088):
             part = reply[start:start + 4088]
             last = start + 4088 >= len(reply)
             header = struct.pack(">BBHHBB", REPLY, 0x01 if last else 0x00, len(part) + 8, 0, 1, 0)

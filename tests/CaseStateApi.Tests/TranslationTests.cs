@@ -98,10 +98,12 @@ namespace Quadavan.CaseStateApi.Tests
             database.Run(Insert, "DUP", "S", "Second");
             database.Run(Insert, "EMPTY", "S", "");
             database.Run(Insert, "NULL", "S", null);
-            var map = new Translator(60).GetBusinessNameMap();
+            var translator = new Translator(60);
+            var map = translator.GetBusinessNameMap();
             Assert.Equal("First", map["DUP:S"]);
             Assert.False(map.ContainsKey("EMPTY:S"));
             Assert.False(map.ContainsKey("NULL:S"));
+            GC.KeepAlive(translator); // its finalizer clears the map
         }
 
         [Fact]
