@@ -55,9 +55,9 @@ namespace Quadavan.CaseStateApi.RuleEngine
         {
             // The cast relies on the query returning a list, as Dapper does with buffering on.
             IList<StatusTranslationRules> businessTranslationData = (IList<StatusTranslationRules>)GetDBData();
-            // A fresh dictionary is built on every load, so a reload replaces the map instead of
-            // mutating the one callers already hold.
-            caseStateTranslationMap = new Dictionary<String, String>();
+            // A fresh dictionary is built on every load and replaces the map only once it is full,
+            // so a reload never mutates the one callers already hold.
+            IDictionary<String, String> translationMap = new Dictionary<String, String>();
             if (businessTranslationData != null && businessTranslationData.Count > 0)
             {
                
@@ -68,14 +68,15 @@ namespace Quadavan.CaseStateApi.RuleEngine
 
                     // The first row wins for a duplicate key; rows with an empty translation are
                     // dropped.
-                    if (!caseStateTranslationMap.ContainsKey(condtitionMapKey) 
+                    if (!translationMap.ContainsKey(condtitionMapKey) 
                         && CaseStateApiUtils.ComposeMapKey(businessTranslation.Sourcesystem,businessTranslation.Casestatus) != null 
                         && !string.IsNullOrEmpty(businessTranslation.Businesstranslation))
                     {
-                        caseStateTranslationMap.Add(CaseStateApiUtils.ComposeMapKey(businessTranslation.Sourcesystem, businessTranslation.Casestatus), businessTranslation.Businesstranslation);
+                        translationMap.Add(CaseStateApiUtils.ComposeMapKey(businessTranslation.Sourcesystem, businessTranslation.Casestatus), businessTranslation.Businesstranslation);
                     }
                 }
             } 
+            caseStateTranslationMap = translationMap;
         }
         protected virtual IEnumerable<StatusTranslationRules> GetDBData()
         {

@@ -1,12 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Quadavan.CaseStateApi.Exceptions;
+using Quadavan.CaseStateApi.Model;
 using Quadavan.CaseStateApi.RuleEngine;
 using Quadavan.CaseStateApi.Utils;
 using Xunit;
@@ -115,6 +119,30 @@ namespace Quadavan.CaseStateApi.Tests
             Assert.Equal("Old", translator.GetBusinessNameMap()["TTL:S"]);
             Thread.Sleep(1200);
             Assert.Equal("New", translator.GetBusinessNameMap()["TTL:S"]);
+        }
+
+        private class ThousandRows : BusinessNameTranslator
+        {
+            public ThousandRows() : base(0)
+            {
+            }
+
+            protected override IEnumerable<StatusTranslationRules> GetDBData() =>
+                Enumerable.Range(0, 1000).Select(i => new StatusTranslationRules { Sourcesystem = "S", Casestatus = i.ToString(), Businesstranslation = "N" }).ToList();
+        }
+
+        [Fact]
+        public void ReadsDuringAReloadSeeTheWholeMap()
+        {
+            var translator = new ThousandRows();
+            var start = new Barrier(4);
+            Task.WaitAll(Enumerable.Range(0, 4).Select(_ => Task.Factory.StartNew(() =>
+            {
+                start.SignalAndWait();
+                for (int i = 0; i < 500; i++)
+                    Assert.Equal(1000, translator.GetBusinessNameMap().Count);
+            }, TaskCreationOptions.LongRunning)).ToArray());
+            GC.KeepAlive(translator);
         }
 
         [Fact]
