@@ -63,12 +63,12 @@ namespace Quadavan.CaseStateApi.RuleEngine
                
                 foreach (StatusTranslationRules businessTranslation in businessTranslationData)
                 {
-                    var condtitionMapKey = CaseStateApiUtils.ComposeMapKey(businessTranslation.Sourcesystem,
+                    var conditionMapKey = CaseStateApiUtils.ComposeMapKey(businessTranslation.Sourcesystem,
                         businessTranslation.Casestatus);
 
                     // The first row wins for a duplicate key; rows with an empty translation are
                     // dropped.
-                    if (!translationMap.ContainsKey(condtitionMapKey) 
+                    if (!translationMap.ContainsKey(conditionMapKey) 
                         && CaseStateApiUtils.ComposeMapKey(businessTranslation.Sourcesystem,businessTranslation.Casestatus) != null 
                         && !string.IsNullOrEmpty(businessTranslation.Businesstranslation))
                     {
