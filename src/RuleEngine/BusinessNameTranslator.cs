@@ -86,7 +86,7 @@ namespace Quadavan.CaseStateApi.RuleEngine
                 {
                     connection.Open();
                     // Buffered is true, so all rows are read before the connection is disposed.
-                    return connection.Query<StatusTranslationRules>(SearchTranslationRulesDbQuery, null, null, true, CaseStateApiUtils.GetSqlDbConnectionTimeout(), null); ;
+                    return connection.Query<StatusTranslationRules>(SearchTranslationRulesDbQuery, null, null, true, CaseStateApiUtils.GetSqlDbConnectionTimeout(), null);
 
                 }
                 catch (Exception ex)
